@@ -145,7 +145,7 @@ namespace TorreVan.API
                 {
                     if (grpcServer != null)
                     {
-                        grpcServer.ShutdownAsync();
+                        grpcServer.ShutdownAsync().Wait();
                     }
                 }
 

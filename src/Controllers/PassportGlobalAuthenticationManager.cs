@@ -1,6 +1,7 @@
 using DSPlatformClient.Controllers;
 using DSPlatformClient.Models;
 using DSPlatformClient.Models.Passport;
+using TorreVan.Utils;
 using TorreVan.Views;
 using ESX3DExperience.grpc;
 using System;
@@ -169,6 +170,7 @@ namespace TorreVan.Controllers
             {
                 try
                 {
+                    WindowsMessageFilter.Register();
                     var loginPage = new PassportLoginPage(authenticationUrl);
                     loginPage.ShowDialog();
                     platformConnectionInfo.CasTgcCookie = loginPage.CasTGC;
@@ -176,6 +178,7 @@ namespace TorreVan.Controllers
                 finally
                 {
                     resetEvent.Set();
+                    WindowsMessageFilter.Revoke();
                 }
             });
             authenticateThread.SetApartmentState(ApartmentState.STA);
