@@ -1,3 +1,4 @@
+using DSPlatformClient.Controllers;
 using ElectricalAddinSDK.General;
 using ESX3DExperience.grpc;
 using EwAPI;
@@ -7,6 +8,7 @@ using NLog.Targets;
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using TorreVan;
 using TorreVan.Controllers;
 using Xunit;
@@ -85,6 +87,23 @@ namespace TorreVan.Tests
             Assert.Equal(accepted, token != "");
             var cannotConnect = new EwAPIX().loadUiCommonString(EwUiCommonResourceText.k_EW_STR_ESD_CANNOT_CONNECT_TO_PLATFORM, out _);
             Assert.Equal(!accepted, LoadedAddin.Log.Logs.Any(line => line.Contains(cannotConnect)));
+        }
+
+        [Fact]
+        public void ConcurrentFirstRequestsShareOneConnection()
+        {
+            using var loaded = new LoadedAddin("https://compass.test/enovia", "tenant", "TGC-1");
+            for (int round = 0; round < 300; round++)
+            {
+                var manager = new PassportGlobalAuthenticationManager();
+                var clients = new PassportApiClient?[4];
+                var start = new Barrier(clients.Length);
+                var requests = Enumerable.Range(0, clients.Length).Select(i => new Thread(() => { start.SignalAndWait(); clients[i] = manager.GetPassportApiClient(); })).ToList();
+                requests.ForEach(request => request.Start());
+                requests.ForEach(request => request.Join());
+
+                Assert.Single(clients.Distinct());
+            }
         }
 
         [Fact]

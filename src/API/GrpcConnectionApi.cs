@@ -54,6 +54,7 @@ namespace TorreVan.API
                 catch (Exception e)
                 {
                     // cannot start correctly the grpc server. Do not change the environment variables !
+                    grpcServer = null;
                     AddinContainer.Get<Logger>().Debug(e, "Impossible to start the GRPC server");
                     return false;
                 }

@@ -29,6 +29,8 @@ namespace TorreVan.Controllers
 
         private PassportApiClient? passportApiClient = null;
         private PassportApiClient? prodCloudPassportApiClient = null;
+        private readonly object connectionLock = new object();
+        private readonly object prodCloudConnectionLock = new object();
 
         /// <summary>
         /// AAS session service for all connection types.
@@ -38,29 +40,32 @@ namespace TorreVan.Controllers
         /// <returns></returns>
         public PassportApiClient? GetPassportApiClient()
         {
-            if (passportApiClient != null)
+            lock (connectionLock)
             {
-                return passportApiClient;
-            }
-            else
-            {
-                PassportApiClient? apiClient;
-                if (!PlatformConnectionInfo.AllConnectionInformationAvailableInEnvironmentVariable())
+                if (passportApiClient != null)
                 {
-                    (apiClient, CurrentPlatformConnectionInfo) = ConnectByAskingUserLoginAndPassword();
+                    return passportApiClient;
                 }
                 else
                 {
-                    (apiClient, CurrentPlatformConnectionInfo) = ConnectWithEnvironmentVariable();
+                    PassportApiClient? apiClient;
+                    if (!PlatformConnectionInfo.AllConnectionInformationAvailableInEnvironmentVariable())
+                    {
+                        (apiClient, CurrentPlatformConnectionInfo) = ConnectByAskingUserLoginAndPassword();
+                    }
+                    else
+                    {
+                        (apiClient, CurrentPlatformConnectionInfo) = ConnectWithEnvironmentVariable();
+                    }
+                    passportApiClient = apiClient;
+                    if (passportApiClient != null && CurrentPlatformConnectionInfo != null)
+                    {
+                        // Task periodically generating ticket to avoid cookie disconnection
+                        KeepAlivePassportClient(TimeSpan.FromMinutes(30), passportApiClient).ConfigureAwait(false);
+                        IsConnected = true;
+                    }
+                    return passportApiClient;
                 }
-                passportApiClient = apiClient;
-                if (passportApiClient != null && CurrentPlatformConnectionInfo != null)
-                {
-                    // Task periodically generating ticket to avoid cookie disconnection
-                    KeepAlivePassportClient(TimeSpan.FromMinutes(30), passportApiClient).ConfigureAwait(false);
-                    IsConnected = true;
-                }
-                return passportApiClient;
             }
         }
 
@@ -70,25 +75,28 @@ namespace TorreVan.Controllers
         /// </summary>
         public PassportApiClient? GetProdPublicCloudPassportApiClient()
         {
-            ConnectionType cloudType = GetCurrentConnectionType();
-            if (cloudType == ConnectionType.PublicCloudProduction || cloudType == ConnectionType.Unknown)
+            lock (prodCloudConnectionLock)
             {
-                return GetPassportApiClient();
-            }
-            else if (prodCloudPassportApiClient != null)
-            {
-                return prodCloudPassportApiClient;
-            }
-            else
-            {
-                var (client, _) = ConnectByAskingUserLoginAndPassword();
-                prodCloudPassportApiClient = client;
-                if (prodCloudPassportApiClient != null)
+                ConnectionType cloudType = GetCurrentConnectionType();
+                if (cloudType == ConnectionType.PublicCloudProduction || cloudType == ConnectionType.Unknown)
                 {
-                    // Task periodically generating ticket to avoid cookie disconnection
-                    KeepAlivePassportClient(TimeSpan.FromMinutes(30), prodCloudPassportApiClient).ConfigureAwait(false);
+                    return GetPassportApiClient();
                 }
-                return prodCloudPassportApiClient;
+                else if (prodCloudPassportApiClient != null)
+                {
+                    return prodCloudPassportApiClient;
+                }
+                else
+                {
+                    var (client, _) = ConnectByAskingUserLoginAndPassword();
+                    prodCloudPassportApiClient = client;
+                    if (prodCloudPassportApiClient != null)
+                    {
+                        // Task periodically generating ticket to avoid cookie disconnection
+                        KeepAlivePassportClient(TimeSpan.FromMinutes(30), prodCloudPassportApiClient).ConfigureAwait(false);
+                    }
+                    return prodCloudPassportApiClient;
+                }
             }
         }
 
