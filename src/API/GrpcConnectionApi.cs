@@ -10,6 +10,7 @@ using ESX3DExperience.grpc;
 using NLog;
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using static ESX3DExperience.grpc.ESX3DExperienceConnectionAddinService;
 
 namespace TorreVan.API
@@ -24,7 +25,7 @@ namespace TorreVan.API
         /// </summary>
         public const String ENV_VAR_NAME_GRPC_PORT = "GrpcConnectionApiPortNumber";
 
-        private global::Grpc.Core.Server? grpcServer;
+        private Server? grpcServer;
         private bool disposedValue;
 
         public void Dispose()
@@ -44,10 +45,10 @@ namespace TorreVan.API
                 try
                 {
                     // start GRPC server
-                    grpcServer = new global::Grpc.Core.Server
+                    grpcServer = new Server
                     {
                         Services = { BindService(this) },
-                        Ports = { new global::Grpc.Core.ServerPort("localhost", global::Grpc.Core.ServerPort.PickUnused, global::Grpc.Core.ServerCredentials.Insecure) },
+                        Ports = { new ServerPort("localhost", ServerPort.PickUnused, ServerCredentials.Insecure) },
                     };
                     grpcServer.Start();
                 }
@@ -60,7 +61,7 @@ namespace TorreVan.API
                 }
 
 
-                System.Environment.SetEnvironmentVariable(ENV_VAR_NAME_GRPC_PORT, grpcServer.Ports.ElementAt(0).BoundPort.ToString() ?? "", EnvironmentVariableTarget.Process);
+                Environment.SetEnvironmentVariable(ENV_VAR_NAME_GRPC_PORT, grpcServer.Ports.ElementAt(0).BoundPort.ToString(), EnvironmentVariableTarget.Process);
                 AddinContainer.Get<Logger>().Info($"GRPC server started on port {grpcServer.Ports.ElementAt(0).BoundPort}");
 
                 return true;
@@ -73,7 +74,7 @@ namespace TorreVan.API
         /// Function allowing to return the Compass URL depending on the platform connection.
         /// Called by DSPlatformconnectionModule
         /// </summary>
-        public override global::System.Threading.Tasks.Task<SimpleStringResponse> Get3DCompassUrl(Empty empty, ServerCallContext context)
+        public override Task<SimpleStringResponse> Get3DCompassUrl(Empty empty, ServerCallContext context)
         {
             var result = new SimpleStringResponse
             {
@@ -81,14 +82,14 @@ namespace TorreVan.API
             };
 
             AddinContainer.Get<Logger>().Debug("Get3DCompassUrl: " + result.Data);
-            return global::System.Threading.Tasks.Task.FromResult(result);
+            return Task.FromResult(result);
         }
 
         /// <summary>
         /// Function allowing to return the 3DX Platform tenant depending on the platform connection.
         /// Called by DSPlatformconnectionModule
         /// </summary>
-        public override global::System.Threading.Tasks.Task<SimpleStringResponse> GetPlatformTenant(Empty empty, ServerCallContext context)
+        public override Task<SimpleStringResponse> GetPlatformTenant(Empty empty, ServerCallContext context)
         {
             var result = new SimpleStringResponse
             {
@@ -96,10 +97,10 @@ namespace TorreVan.API
             };
 
             AddinContainer.Get<Logger>().Debug("GetPlatformTenant: " + result.Data);
-            return global::System.Threading.Tasks.Task.FromResult(result);
+            return Task.FromResult(result);
         }
 
-        public override global::System.Threading.Tasks.Task<SimpleStringResponse> GetTransientTokenForPassport(Empty empty, ServerCallContext context)
+        public override Task<SimpleStringResponse> GetTransientTokenForPassport(Empty empty, ServerCallContext context)
         {
             var result = new SimpleStringResponse
             {
@@ -113,10 +114,10 @@ namespace TorreVan.API
             }
 
             AddinContainer.Get<Logger>().Debug("Generated transient token for passport: " + (result.Data == "" ? "none" : "***"));
-            return global::System.Threading.Tasks.Task.FromResult(result);
+            return Task.FromResult(result);
         }
 
-        public override global::System.Threading.Tasks.Task<SimpleStringResponse> GetEcpServiceTicket(GetEcpServiceTicketRequest getEcpServiceTicketRequest, ServerCallContext context)
+        public override Task<SimpleStringResponse> GetEcpServiceTicket(GetEcpServiceTicketRequest getEcpServiceTicketRequest, ServerCallContext context)
         {
             var result = new SimpleStringResponse
             {
@@ -124,10 +125,10 @@ namespace TorreVan.API
             };
 
             AddinContainer.Get<Logger>().Debug("Generated ECP service ticket: " + (result.Data == "" ? "none" : "***"));
-            return global::System.Threading.Tasks.Task.FromResult(result);
+            return Task.FromResult(result);
         }
 
-        public override global::System.Threading.Tasks.Task<GetCurrentConnectionTypeResponse> GetCurrentConnectionType(Empty empty, ServerCallContext context)
+        public override Task<GetCurrentConnectionTypeResponse> GetCurrentConnectionType(Empty empty, ServerCallContext context)
         {
             var result = new GetCurrentConnectionTypeResponse
             {
@@ -135,7 +136,7 @@ namespace TorreVan.API
             };
             
             AddinContainer.Get<Logger>().Debug($"Current connection: {result.ConnectionType}");
-            return global::System.Threading.Tasks.Task.FromResult(result);
+            return Task.FromResult(result);
         }
 
         protected virtual void Dispose(bool disposing)
